@@ -45,6 +45,7 @@ namespace Demos.Calibrate
             this.background = new Texture2D(GraphicsDevice, 1024, 512, 1, TextureUsage.AutoGenerateMipMap,
                                             SurfaceFormat.Color);
             this.circle = Content.Load <Texture2D>("Textures/Circle");
+            this.ftir.Start();
         }
 
         protected override void UnloadContent()

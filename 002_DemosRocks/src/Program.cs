@@ -12,7 +12,7 @@ namespace Demos.Rocks
 		{
 			// Sound starts switched off; set this to true to pass sound on to the game.
 			bool sound = false;
-			using (RocksGame game = new RocksGame(sound))
+			using (RocksGame game = new RocksGame(!sound))
 			{
 				game.Run();
 			}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Zensalix.Xna.Input;
+using Equis.Xna.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -356,12 +356,12 @@ namespace Demos.Rocks
             {
                 // A mouse click is given twice the minimum blob mass so that it always counts as a
                 // touch. It uses session id 1, and the release event uses -1.
-                events.Add(new FtirEvent(1, mouse.X, mouse.Y, 2 * Settings.Default.BlobMinimumMass));
+                events.Add(new FtirEvent(1, mouse.X / (float)i.Viewport.Width, mouse.Y / (float)i.Viewport.Height, 2 * Settings.Default.BlobMinimumMass));
             }
             else if (mouse.LeftButton == ButtonState.Released &&
                 this.oldMouseState.LeftButton == ButtonState.Pressed)
             {
-                events.Add(new FtirEvent(-1, mouse.X, mouse.Y, 2 * Settings.Default.BlobMinimumMass));
+                events.Add(new FtirEvent(-1, mouse.X / (float)i.Viewport.Width, mouse.Y / (float)i.Viewport.Height, 2 * Settings.Default.BlobMinimumMass));
             }
 
             this.oldMouseState = mouse;
