@@ -235,9 +235,9 @@ namespace Equis.Xna.Input
                 found.Add(new Blob { X = (sx / m + 0.5) / w, Y = (sy / m + 0.5) / h, Mass = (float)m });
             }
 
-            this.Track(found);
             this.input = frame;
             this.filtered = f;
+            this.Track(found);
         }
 
         /// <summary>Box average of radius Smoothing over n values step apart, cut at the ends.</summary>

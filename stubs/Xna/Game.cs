@@ -55,7 +55,7 @@ namespace Microsoft.Xna.Framework
     public class Game : IDisposable
     {
         internal static readonly TimeSpan Step = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
-        internal GraphicsDeviceManager GraphicsManager;
+        internal GraphicsDeviceManager DeviceManager;
         private TimeSpan totalGameTime, totalRealTime;
         private bool exiting, cursorShown = true;
 
@@ -73,7 +73,7 @@ namespace Microsoft.Xna.Framework
 
         public GraphicsDevice GraphicsDevice
         {
-            get { return this.GraphicsManager == null ? null : this.GraphicsManager.GraphicsDevice; }
+            get { return this.DeviceManager == null ? null : this.DeviceManager.GraphicsDevice; }
         }
 
         public void Run()
@@ -124,7 +124,7 @@ namespace Microsoft.Xna.Framework
         {
             if (this.GraphicsDevice == null)
             {
-                this.GraphicsManager.ApplyChanges();
+                this.DeviceManager.ApplyChanges();
             }
 
             this.Initialize();
@@ -223,7 +223,7 @@ namespace Microsoft.Xna.Framework
             this.game = game;
             this.PreferredBackBufferWidth = 800;
             this.PreferredBackBufferHeight = 600;
-            game.GraphicsManager = this;
+            game.DeviceManager = this;
             game.Services.AddService(typeof(IGraphicsDeviceService), this);
         }
 
