@@ -171,11 +171,14 @@ namespace Microsoft.Xna.Framework.Graphics
         /// <summary>Draws part of a texture into a rectangle, its colours multiplied by the tint.</summary>
         internal void Paint(Texture2D texture, RectangleF destination, Rectangle source, Color tint)
         {
-            using (var attributes = new ImageAttributes())
+            var attributes = new ImageAttributes();
+            if (tint.R + tint.G + tint.B + tint.A < 4 * 255)
             {
                 attributes.SetColorMatrix(new ColorMatrix { Matrix00 = tint.R / 255f, Matrix11 = tint.G / 255f, Matrix22 = tint.B / 255f, Matrix33 = tint.A / 255f });
-                this.Canvas.DrawImage(texture.Bitmap, System.Drawing.Rectangle.Round(destination), source.X, source.Y, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
             }
+
+            this.Canvas.DrawImage(texture.Bitmap, System.Drawing.Rectangle.Round(destination), source.X, source.Y, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
+            attributes.Dispose();
         }
     }
 
