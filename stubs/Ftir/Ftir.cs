@@ -26,8 +26,13 @@ namespace Equis.Xna.Input
         private List<Blob> blobs = new List<Blob>();
         private int frames, nextId = 1;
 
-        // Ending the thread first spares Mono a crash when it tears down live threads at exit.
-        private Ftir() { AppDomain.CurrentDomain.ProcessExit += (sender, e) => this.Stop(); }
+        // Ending the thread first spares Mono a crash when it tears down live threads at exit or unload.
+        private Ftir()
+        {
+            EventHandler stop = (sender, e) => this.Stop();
+            AppDomain.CurrentDomain.ProcessExit += stop;
+            AppDomain.CurrentDomain.DomainUnload += stop;
+        }
 
         /// <summary>Opens a camera; null is the default one, and any name gives the same.</summary>
         public static Ftir FromCapture(string device) { return new Ftir(); }
