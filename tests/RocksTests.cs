@@ -52,6 +52,7 @@ namespace Demos.Tests
                 }
             }
 
+            Harness.Step(game);
             Assert.All(seen.Keys.Where(r => !r.Deleted), r => Assert.True(r.Position.Y < seen[r]));
             return seen.Count;
         }

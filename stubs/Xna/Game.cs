@@ -193,11 +193,8 @@ namespace Microsoft.Xna.Framework
             protected override void OnKeyDown(KeyEventArgs e) { Keyboard.Set(e.KeyCode, true); }
             protected override void OnKeyUp(KeyEventArgs e) { Keyboard.Set(e.KeyCode, false); }
             protected override void OnMouseMove(MouseEventArgs e) { Mouse.Set(e.X, e.Y, null); }
-            protected override void OnMouseDown(MouseEventArgs e) { Mouse.Set(e.X, e.Y, e.Button == MouseButtons.Left ? true : (bool?)null); }
-            protected override void OnMouseUp(MouseEventArgs e) { Mouse.Set(e.X, e.Y, e.Button == MouseButtons.Left ? false : (bool?)null); }
-
-            // Alt alone would otherwise move the focus to the window's menu.
-            protected override bool ProcessDialogKey(System.Windows.Forms.Keys keyData) { return true; }
+            protected override void OnMouseDown(MouseEventArgs e) { Mouse.Set(e.X, e.Y, e.Button == MouseButtons.Left ? (bool?)true : null); }
+            protected override void OnMouseUp(MouseEventArgs e) { Mouse.Set(e.X, e.Y, e.Button == MouseButtons.Left ? (bool?)false : null); }
         }
     }
 
