@@ -194,8 +194,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public int Width { get { return this.Bitmap.Width; } }
         public int Height { get { return this.Bitmap.Height; } }
 
-        public void SetData<T>(T[] data) where T : struct { this.SetData(0, null, data, 0, data.Length); }
-
         /// <summary>Copies colours, row by row, into the rectangle (the whole texture when null).</summary>
         public void SetData<T>(int level, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct
         {
