@@ -23,6 +23,11 @@ namespace Demos.Tests
             return game.Shapes.Where(s => s.ModelPath == RocksGame.LargeAsteroidModel).ToList();
         }
 
+        private static List<GuidedShape> Rockets(RocksGame game)
+        {
+            return game.Shapes.OfType<GuidedShape>().ToList();
+        }
+
         private static Vector2 Pixel(RocksGame game, Vector3 position)
         {
             var p = game.GraphicsDevice.Viewport.Project(position, game.Projection, game.View, Matrix.Identity);
@@ -88,7 +93,7 @@ namespace Demos.Tests
             rock.Position = new Vector3(3000, 2000, 0);
 
             Harness.Click(game, Pixel(game, rock.Position));
-            var rocket = game.Shapes.OfType<GuidedShape>().Single();
+            var rocket = Rockets(game).Single();
             Assert.True(Vector3.Distance(rock.Position, rocket.Target) < 100);
             for (var i = 0; i < 300 && !rock.Deleted; i++)
             {
@@ -117,7 +122,7 @@ namespace Demos.Tests
             }
 
             game.FireRocketAt(5, new Vector3(0, 0, -1000000));
-            var rocket = game.Shapes.OfType<GuidedShape>().Single();
+            var rocket = Rockets(game).Single();
             Harness.Step(game, 299);
             Assert.False(rocket.Deleted);
             Harness.Step(game, 2);
@@ -129,12 +134,12 @@ namespace Demos.Tests
         {
             Harness.Film(320, 240, 0, Harness.Spot(0.3f, 0.3f), Harness.Spot(0.3f, 0.3f), Harness.Spot(0.7f, 0.4f), Harness.Spot(0.7f, 0.4f));
             var game = Start();
-            Harness.Until(game, () => game.Shapes.OfType<GuidedShape>().Any());
-            var rocket = game.Shapes.OfType<GuidedShape>().First();
+            Harness.Until(game, () => Rockets(game).Any());
+            var rocket = Rockets(game).First();
             Assert.True(Vector3.Distance(Aim(game, 0.3f, 0.3f), rocket.Target) < 150);
 
             Harness.Until(game, () => Vector3.Distance(Aim(game, 0.7f, 0.4f), rocket.Target) < 150);
-            Assert.Single(game.Shapes.OfType<GuidedShape>());
+            Assert.Single(Rockets(game));
         }
 
         [Fact]
@@ -143,12 +148,12 @@ namespace Demos.Tests
             Harness.Film(320, 240, 0, Dark);
             var game = Start();
             Harness.Step(game, 1700);
-            Assert.Empty(game.Shapes.OfType<GuidedShape>());
-            Harness.Until(game, () => game.Shapes.OfType<GuidedShape>().Any());
+            Assert.Empty(Rockets(game));
+            Harness.Until(game, () => Rockets(game).Any());
 
             game = Start();
             Harness.Press(game, Forms.Keys.S);
-            Harness.Until(game, () => game.Shapes.OfType<GuidedShape>().Any());
+            Harness.Until(game, () => Rockets(game).Any());
         }
 
         [Fact]
@@ -173,14 +178,14 @@ namespace Demos.Tests
             }
 
             Assert.True(rock.Deleted);
-            Harness.Until(game, () => game.Shapes.OfType<GuidedShape>().Any());
-            Assert.True(Vector3.Distance(Aim(game, 0.25f, 0.25f), game.Shapes.OfType<GuidedShape>().First().Target) < 150);
+            Harness.Until(game, () => Rockets(game).Any());
+            Assert.True(Vector3.Distance(Aim(game, 0.25f, 0.25f), Rockets(game).First().Target) < 150);
 
             Harness.Press(game, Forms.Keys.C, Forms.Keys.Menu);
             Assert.Equal(-2, Harness.Field<int>(game, "calibrationIndex"));
-            Harness.Until(game, () => !game.Shapes.OfType<GuidedShape>().Any());
-            Harness.Until(game, () => game.Shapes.OfType<GuidedShape>().Any());
-            Assert.True(Vector3.Distance(Aim(game, 0.2f, 0.25f), game.Shapes.OfType<GuidedShape>().First().Target) < 150);
+            Harness.Until(game, () => !Rockets(game).Any());
+            Harness.Until(game, () => Rockets(game).Any());
+            Assert.True(Vector3.Distance(Aim(game, 0.2f, 0.25f), Rockets(game).First().Target) < 150);
         }
 
         [Fact]
@@ -189,7 +194,8 @@ namespace Demos.Tests
             Harness.Film(320, 240, 0, Dark);
             var game = Start();
             Harness.Step(game);
-            var saucer = Harness.Pixel(game, Pixel(game, Harness.Field<Shape>(game, "saucer").Position).X, 220);
+            var x = Pixel(game, Harness.Field<Shape>(game, "saucer").Position).X;
+            var saucer = Harness.Pixel(game, x, 220);
             Harness.Press(game, Forms.Keys.E);
             Harness.Click(game, new Vector2(100, 100));
 
@@ -197,12 +203,12 @@ namespace Demos.Tests
             var press = dots.Single(p => p.StartColor.Equals(new Vector4(0.5f, 1, 0.5f, 1)));
             Assert.Single(dots, p => p.StartColor.Equals(new Vector4(1, 0.5f, 0.5f, 1)));
             Assert.True(press.Position.Y < 100);
-            Assert.Empty(game.Shapes.OfType<GuidedShape>());
+            Assert.Empty(Rockets(game));
             Assert.Equal("", Harness.Field<Particle>(game, "scoreParticle").Text);
-            Assert.NotEqual(saucer, Harness.Pixel(game, Pixel(game, Harness.Field<Shape>(game, "saucer").Position).X, 220));
+            Assert.NotEqual(saucer, Harness.Pixel(game, x, 220));
 
             Harness.Press(game, Forms.Keys.E);
-            Assert.Equal(saucer, Harness.Pixel(game, Pixel(game, Harness.Field<Shape>(game, "saucer").Position).X, 220));
+            Assert.Equal(saucer, Harness.Pixel(game, x, 220));
         }
 
         [Fact]

@@ -31,9 +31,9 @@ namespace Microsoft.Xna.Framework.Content
             object asset;
             if (!this.loaded.TryGetValue(path, out asset))
             {
-                var device = ((IGraphicsDeviceService)this.services.GetService(typeof(IGraphicsDeviceService))).GraphicsDevice;
                 if (typeof(T) == typeof(Model))
                 {
+                    var device = ((IGraphicsDeviceService)this.services.GetService(typeof(IGraphicsDeviceService))).GraphicsDevice;
                     asset = LoadModel(path + ".obj", device);
                 }
                 else
