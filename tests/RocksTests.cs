@@ -151,8 +151,13 @@ namespace Demos.Tests
             Assert.Empty(Rockets(game));
             Harness.Until(game, () => Rockets(game).Any());
 
+            // Self-play holds while calibrating, so that only a touch can move the asteroid on.
             game = Start();
+            Harness.Press(game, Forms.Keys.C);
             Harness.Press(game, Forms.Keys.S);
+            Harness.Step(game, 300);
+            Assert.Empty(Rockets(game));
+            Harness.Press(game, Forms.Keys.C, Forms.Keys.Menu);
             Harness.Until(game, () => Rockets(game).Any());
         }
 

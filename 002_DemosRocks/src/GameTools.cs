@@ -54,9 +54,9 @@ namespace Demos.Rocks
 		public static Vector3 RandomVector3(float minLength, float maxLength)
 		{
 			float length = RandomFloat(minLength, maxLength);
-			// The elevation angle runs from 0 to pi, so Cos(th) can be negative and Sin(th) never
-			// is: results only fall in the Z >= 0 half.
-			float th = RandomFloat(0, MathHelper.Pi);
+			// The elevation angle runs from -pi/2 to pi/2, so Cos(th) is never negative and Sin(th)
+			// takes either sign: results fall on the whole sphere.
+			float th = RandomFloat(-MathHelper.Pi / 2, MathHelper.Pi / 2);
 			float ph = RandomFloat(0, 2 * MathHelper.Pi);
 			return new Vector3(length * Cos(ph) * Cos(th), length * Sin(ph) * Cos(th), length * Sin(th));
 		}

@@ -369,7 +369,7 @@ namespace Demos.Rocks
             // With no press for 30 seconds of real time, the game starts playing itself.
             TimeSpan selfPlayStopTime = this.lastEvent + TimeSpan.FromSeconds(30);
             bool idle = selfPlayStopTime < gameTime.TotalRealTime;
-            if (this.selfPlay || idle)
+            if (!this.Calibrating && (this.selfPlay || idle))
             {
                 int numLargeAsteroids = 0;
                 foreach (Shape shape in this.shapes)
@@ -444,11 +444,10 @@ namespace Demos.Rocks
                 float pixelsPerDipsWidth = i.Viewport.Width;
                 float pixelsPerDipsHeight = i.Viewport.Height;
                 // The size of each drawn event scales with viewport width over the 20000-unit view
-                // width. Note that scale is doubled on every press or release and stays doubled
-                // for the events after it in the same frame.
-                float scale = (float)i.Viewport.Width / 20000;
+                // width, doubled for a press or release.
                 foreach (FtirEvent e in events)
                 {
+                    float scale = (float)i.Viewport.Width / 20000;
                     float left = e.Position.X * pixelsPerDipsWidth;
                     float top = e.Position.Y * pixelsPerDipsHeight;
 
@@ -779,7 +778,7 @@ namespace Demos.Rocks
                 // A hit is judged against each mesh's bounding sphere in world space, with 500
                 // units of slack. Only the mesh's own bone transform, the shape's rotation and its
                 // position are applied, not its scale.
-                if (Array.IndexOf(AsteroidModels, shape.ModelPath) >= 0 && shape.Model != null)
+                if (Array.IndexOf(AsteroidModels, shape.ModelPath) >= 0 && shape.Model != null && !shape.Deleted)
                 {
                     foreach (ModelMesh mesh in shape.Model.Meshes)
                     {
