@@ -70,8 +70,8 @@ namespace Demos.Calibrate
                 this.reported.Clear ();
 
                 // Create a grid for the input points.
-                Int32 tWidth = this.GraphicsDevice.Viewport.Width;
-                Int32 tHeight = this.GraphicsDevice.Viewport.Height;
+                Int32 width = this.GraphicsDevice.Viewport.Width;
+                Int32 height = this.GraphicsDevice.Viewport.Height;
                 Int32 gridCount = 3;
                 Int32 offsetX = 128;
                 Int32 offsetY = 128;
@@ -80,11 +80,11 @@ namespace Demos.Calibrate
                 // the X values are 128, 384, 640 and 896.
                 for (Int32 x = 0; x <= gridCount; x++) {
                     for (Int32 y = 0; y <= gridCount; y++) {
-                        var inX = offsetX + (tWidth - 2*offsetX)*x/gridCount;
-                        var inY = offsetY + (tHeight - 2*offsetY)*y/gridCount;
+                        var inX = offsetX + (width - 2*offsetX)*x/gridCount;
+                        var inY = offsetY + (height - 2*offsetY)*y/gridCount;
 
                         // Targets are stored as fractions of the viewport, e.g. 128/1024 = 0.125.
-                        this.desired.Add (new Vector2 (1.0f*inX/tWidth, 1.0f*inY/tHeight));
+                        this.desired.Add (new Vector2 (1.0f*inX/width, 1.0f*inY/height));
                     }
                 }
 
@@ -244,9 +244,9 @@ namespace Demos.Calibrate
             {
                 // Runs from 0 at birth to 1 at end of life; anything older than LifeTime is not
                 // drawn.
-                var lifeLength = (seconds - part.StartTime)/part.LifeTime;
+                var lifeFraction = (seconds - part.StartTime)/part.LifeTime;
 
-                if (lifeLength > 1.0f)
+                if (lifeFraction > 1.0f)
                 {
                     continue;
                 }
@@ -257,11 +257,11 @@ namespace Demos.Calibrate
                 finalPos.X *= device.Viewport.Width;
                 finalPos.Y *= device.Viewport.Height;
 
-                var finalColor = Color.Lerp(part.StartColor, part.EndColor, lifeLength);
+                var finalColor = Color.Lerp(part.StartColor, part.EndColor, lifeFraction);
 
                 // Dividing by the texture width turns the radius into a scale factor for the
                 // circle sprite.
-                var finalScale = MathHelper.Lerp(part.StartRadius, part.EndRadius, lifeLength)/this.circle.Width;
+                var finalScale = MathHelper.Lerp(part.StartRadius, part.EndRadius, lifeFraction)/this.circle.Width;
 
                 this.batch.Draw(this.circle, finalPos, null, finalColor,
                                 0.0f,
