@@ -102,12 +102,12 @@ namespace Demos.Rocks {
             for (int i = 0; i < this.planeVertices.Length; ++i) {
                // The signs are read back from the previous frame's values. These remain nonzero,
                // so each corner keeps its quadrant on every call.
-               int sign = Math.Sign(planeVertices[i].Position.X);
-                int sign2 = Math.Sign(planeVertices[i].Position.Y);
+               int signX = Math.Sign(planeVertices[i].Position.X);
+                int signY = Math.Sign(planeVertices[i].Position.Y);
 
                 // Stretch by width since we're going beyond the default display area.
-                planeVertices[i].Position.X = sign * 10000;
-                planeVertices[i].Position.Y = sign2 * 10000.0f / aspectRatio;
+                planeVertices[i].Position.X = signX * 10000;
+                planeVertices[i].Position.Y = signY * 10000.0f / aspectRatio;
             }
 
             // SaveState restores the device's render state when End is called, so later draws are

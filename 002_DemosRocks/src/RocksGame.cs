@@ -246,21 +246,21 @@ namespace Demos.Rocks
 
         protected override void Update(GameTime gameTime)
         {
-            GraphicsDevice i = this.graphicsManager.GraphicsDevice;
-            this.viewportWidth = i.Viewport.Width;
+            GraphicsDevice device = this.graphicsManager.GraphicsDevice;
+            this.viewportWidth = device.Viewport.Width;
 
             if (this.ftir != null)
             {
                 this.Window.Title = String.Format(
                     @"{0} (FPS: render={1:F} format={2:F} camera={3:F})",
                     this.baseTitle,
-                    i.DisplayMode.RefreshRate,
+                    device.DisplayMode.RefreshRate,
                     this.ftir.Format.FramesPerSecond,
                     this.ftir.RealFramesPerSecond);
             }
 
-            float aspect = (float)i.Viewport.Width / i.Viewport.Height;
-            this.scoreParticle.Position = new Vector2(i.Viewport.Width - 20, i.Viewport.Height - 20);
+            float aspect = (float)device.Viewport.Width / device.Viewport.Height;
+            this.scoreParticle.Position = new Vector2(device.Viewport.Width - 20, device.Viewport.Height - 20);
             // The score is hidden while events or calibration are shown, and it never reads below
             // zero.
             if (this.showEvents || this.Calibrating)
@@ -308,12 +308,12 @@ namespace Demos.Rocks
                     this.shapes.Add(this.calibrationAsteroid);
                 }
 
-                int calibrateOffsetX = i.Viewport.Width / 4;
-                int calibrateOffsetY = i.Viewport.Height / 4;
-                int leftX = i.Viewport.X + calibrateOffsetX;
-                int topY = i.Viewport.Y + calibrateOffsetY;
-                int rightX = i.Viewport.X + i.Viewport.Width - calibrateOffsetX;
-                int bottomY = i.Viewport.Y + i.Viewport.Height - calibrateOffsetY;
+                int calibrateOffsetX = device.Viewport.Width / 4;
+                int calibrateOffsetY = device.Viewport.Height / 4;
+                int leftX = device.Viewport.X + calibrateOffsetX;
+                int topY = device.Viewport.Y + calibrateOffsetY;
+                int rightX = device.Viewport.X + device.Viewport.Width - calibrateOffsetX;
+                int bottomY = device.Viewport.Y + device.Viewport.Height - calibrateOffsetY;
 
                 this.calibrationExpected = new Vector2[]
                 {
@@ -356,12 +356,12 @@ namespace Demos.Rocks
             {
                 // A mouse click is given twice the minimum blob mass so that it always counts as a
                 // touch. It uses session id 1, and the release event uses -1.
-                events.Add(new FtirEvent(1, mouse.X / (float)i.Viewport.Width, mouse.Y / (float)i.Viewport.Height, 2 * Settings.Default.BlobMinimumMass));
+                events.Add(new FtirEvent(1, mouse.X / (float)device.Viewport.Width, mouse.Y / (float)device.Viewport.Height, 2 * Settings.Default.BlobMinimumMass));
             }
             else if (mouse.LeftButton == ButtonState.Released &&
                 this.oldMouseState.LeftButton == ButtonState.Pressed)
             {
-                events.Add(new FtirEvent(-1, mouse.X / (float)i.Viewport.Width, mouse.Y / (float)i.Viewport.Height, 2 * Settings.Default.BlobMinimumMass));
+                events.Add(new FtirEvent(-1, mouse.X / (float)device.Viewport.Width, mouse.Y / (float)device.Viewport.Height, 2 * Settings.Default.BlobMinimumMass));
             }
 
             this.oldMouseState = mouse;
@@ -406,14 +406,14 @@ namespace Demos.Rocks
                     }
                     else
                     {
-                        target.X = GameTools.RandomFloat(0, i.Viewport.Width);
-                        target.Y = GameTools.RandomFloat(0, i.Viewport.Height);
+                        target.X = GameTools.RandomFloat(0, device.Viewport.Width);
+                        target.Y = GameTools.RandomFloat(0, device.Viewport.Height);
                     }
 
                     // A target projected from an asteroid that is off screen is dropped rather
                     // than fired at.
-                    if (target.X >= 0 && target.X <= i.Viewport.Width &&
-                        target.Y >= 0 && target.Y <= i.Viewport.Height)
+                    if (target.X >= 0 && target.X <= device.Viewport.Width &&
+                        target.Y >= 0 && target.Y <= device.Viewport.Height)
                     {
                         // Self-play ids start at 1000000 to stay apart from the small ids used by
                         // mouse and touch sessions.
@@ -441,13 +441,13 @@ namespace Demos.Rocks
             else
             {
                 this.particles.Drift = new Vector2(0, -150);
-                float pixelsPerDipsWidth = i.Viewport.Width;
-                float pixelsPerDipsHeight = i.Viewport.Height;
+                float pixelsPerDipsWidth = device.Viewport.Width;
+                float pixelsPerDipsHeight = device.Viewport.Height;
                 // The size of each drawn event scales with viewport width over the 20000-unit view
                 // width, doubled for a press or release.
                 foreach (FtirEvent e in events)
                 {
-                    float scale = (float)i.Viewport.Width / 20000;
+                    float scale = (float)device.Viewport.Width / 20000;
                     float left = e.Position.X * pixelsPerDipsWidth;
                     float top = e.Position.Y * pixelsPerDipsHeight;
 
@@ -625,7 +625,7 @@ namespace Demos.Rocks
                         this.previewTexture.Height != format.Height)
                     {
                         this.previewTexture = new Texture2D(
-                            i, format.Width, format.Height, 1, TextureUsage.None, SurfaceFormat.Color);
+                            device, format.Width, format.Height, 1, TextureUsage.None, SurfaceFormat.Color);
                     }
 
                     this.background.VideoFrame = this.previewTexture;
@@ -710,9 +710,9 @@ namespace Demos.Rocks
 
         protected override void Draw(GameTime gameTime)
         {
-            GraphicsDevice i = this.graphicsManager.GraphicsDevice;
+            GraphicsDevice device = this.graphicsManager.GraphicsDevice;
 
-            i.Clear(Color.Black);
+            device.Clear(Color.Black);
 
             foreach (Shape shape in this.shapes)
             {
