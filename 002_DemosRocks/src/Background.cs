@@ -49,7 +49,7 @@ namespace Demos.Rocks {
         /// <summary>
         /// Gets or sets the current movie frame to be displayed.
         /// </summary>
-        public Microsoft.Xna.Framework.Graphics.Texture2D VideoFrame {
+        public Texture2D VideoFrame {
             get;
             set;
         }
@@ -94,7 +94,7 @@ namespace Demos.Rocks {
             var device = Game.GraphicsManager.GraphicsDevice;
 
             // Get the aspect ratio.
-            float aspectRatio = (float)device.Viewport.Width / (float)device.Viewport.Height ;
+            float aspectRatio = (float)device.Viewport.Width / device.Viewport.Height ;
 
             // Adjust the plane's vertices.
             // Make the horizon be the same number of pixels above the horizon

@@ -103,7 +103,7 @@ namespace Demos.Rocks {
             {
                 return Quaternion.Identity;
             }
-            return Quaternion.Normalize(new Quaternion(cross, (float)vector.Length() + dot));
+            return Quaternion.Normalize(new Quaternion(cross, vector.Length() + dot));
         }
 
         // The amount of time that has passed since the last rotation update.
