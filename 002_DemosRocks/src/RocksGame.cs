@@ -371,15 +371,6 @@ namespace Demos.Rocks
             bool idle = selfPlayStopTime < gameTime.TotalRealTime;
             if (!this.Calibrating && (this.selfPlay || idle))
             {
-                int numLargeAsteroids = 0;
-                foreach (Shape shape in this.shapes)
-                {
-                    if (shape.ModelPath == RocksGame.LargeAsteroidModel)
-                    {
-                        numLargeAsteroids++;
-                    }
-                }
-
                 // The count starts at -1 and grows while a 1-in-5 draw succeeds. It is often -1 or
                 // 0 and rarely more than 1, so self-play fires only now and then.
                 int numRockets = -1;

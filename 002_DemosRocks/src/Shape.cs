@@ -143,7 +143,6 @@ namespace Demos.Rocks
 			{
 				model = game.ContentManager.Load<Model>(modelPath);
 				
-				int i = 0;
 				foreach (ModelMesh mesh in model.Meshes)
 				{
 					foreach (BasicEffect effect in mesh.Effects)
@@ -158,7 +157,6 @@ namespace Demos.Rocks
 							effect.Texture = texture;
 						}
 					}
-					i++;
 				}
 			}
 			else
